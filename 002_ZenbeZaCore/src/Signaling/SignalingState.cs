@@ -1,0 +1,3 @@
+namespace ZenbeZa.Core.Signaling;
+
+public enum SignalingState { Offline, Connecting, Online, Rejected }
