@@ -4,9 +4,6 @@ using System.Security.Cryptography;
 
 namespace ZenbeZa.Core.Files;
 
-public enum TransferDirection { Sending, Receiving }
-public enum TransferState { Offered, Transferring, Done, Failed, Cancelled }
-
 /// <summary>Progress snapshot for a single file transfer.</summary>
 public sealed record TransferProgress(
     string Fid,
@@ -15,7 +12,7 @@ public sealed record TransferProgress(
     long Bytes,
     long Total,
     TransferState State,
-    string? Path = null,
+    string? Target = null,
     string? Error = null);
 
 /// <summary>An incoming file offer awaiting user decision. Accept or Reject.</summary>

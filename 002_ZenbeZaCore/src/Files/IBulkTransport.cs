@@ -8,9 +8,9 @@ namespace ZenbeZa.Core.Files;
 // abre su propio enlace.
 public interface IBulkTransport
 {
-    // abre el lado que le toque de la transferencia. sender: quien envía el
+    // abre el lado que le toque de la transferencia. sending: quien envía el
     // archivo y pide el cupo; el otro lado solo espera.
-    Task<IBulkLink> OpenAsync(string fid, bool sender, CancellationToken ct);
+    Task<IBulkLink> OpenAsync(string fid, bool sending, CancellationToken ct);
 }
 
 // un canal de datagramas (binarios) hacia el otro lado

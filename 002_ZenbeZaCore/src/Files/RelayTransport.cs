@@ -37,14 +37,14 @@ public sealed class RelayTransport : IBulkTransport
         Slot(fid).TrySetResult(m);
     }
 
-    public async Task<IBulkLink> OpenAsync(string fid, bool sender, CancellationToken ct)
+    public async Task<IBulkLink> OpenAsync(string fid, bool sending, CancellationToken ct)
     {
         var slot = Slot(fid);
         try
         {
             // el emisor pide el cupo; el receptor solo espera su ticket
-            if (sender)
-                await _signal(new { type = "relay.open", sid = _sid, fid });
+            if (sending)
+                await _signal(new { t = "relay.open", sid = _sid, fid });
             var ticket = await slot.Task.WaitAsync(TimeSpan.FromSeconds(20), ct);
             var token = (string?)ticket["token"];
             if (string.IsNullOrEmpty(token))
