@@ -80,6 +80,9 @@ public class BridgeTests
         await Send(page, new { t = "rtc.offer", sid, sdp = "v=0" });
         Assert.Equal("v=0", (string?)(await host.Next("rtc.offer"))["sdp"]);
         Assert.False(host.Got("session.auth"));
+        await Send(page, new { t = "history.get" });
+        var last = ((JsonArray)(await Next(page, "history"))["items"]!)[0]!;
+        Assert.Equal((host.Id, "controller"), ((string?)last["peerId"], (string?)last["role"]));
         page.Abort();
         await bridge.StopAsync();
     }

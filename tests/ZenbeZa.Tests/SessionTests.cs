@@ -40,7 +40,7 @@ public sealed class Viewer : IFileWire
     private readonly List<JsonObject> _control = [];
     public required Device Device { get; init; }
     public string Sid { get; private set; } = "";
-    public RTCPeerConnection Pc { get; } = new();
+    public RTCPeerConnection Pc { get; private set; } = new();
     public RTCDataChannel? Control { get; private set; }
     public FileTransfer? Files { get; private set; }
     public string Offer { get; private set; } = "";
@@ -63,6 +63,7 @@ public sealed class Viewer : IFileWire
     /// <summary>Offer with the control channel and a receive-only video track; waits for connected.</summary>
     public async Task ConnectAsync(Uri server)
     {
+        Pc = new RTCPeerConnection();
         Pc.addTrack(new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, 102), MediaStreamStatusEnum.RecvOnly));
         Control = await Pc.createDataChannel("control");
         Control.onmessage += (_, _, data) =>
@@ -218,6 +219,23 @@ public class SessionTests
         host.SendFile(back);
         await ui.Until("progress Send Done");
         Assert.Equal("del cliente", await File.ReadAllTextAsync(Path.Combine(viewer.Downloads, "al-tecnico.txt")));
+    }
+
+    [Fact]
+    public async Task A_dropped_connection_is_held_and_resumed_by_a_new_offer()
+    {
+        var (host, ui, hostDevice, server) = await HostAsync();
+        var viewer = await ViewerAsync();
+        Assert.Null(await viewer.RequestAsync(hostDevice.Id, "attended"));
+        await viewer.ConnectAsync(server);
+        viewer.Pc.close();
+        await ui.Until("reconnecting True");
+        Assert.True(host.InSession);
+        await viewer.Device.Client.SendAsync(new { t = "rtc.restart", sid = viewer.Sid });
+        Assert.Equal("controller", (string?)(await viewer.Device.Next("session.resume"))["role"]);
+        await viewer.ConnectAsync(server);
+        host.SendChat("de vuelta");
+        Assert.Equal("de vuelta", (string?)(await viewer.Next("chat"))["text"]);
     }
 
     [Fact]
