@@ -82,7 +82,7 @@ public sealed unsafe class H264Encoder : IDisposable
     {
         _ctx->bit_rate = kbps * 1000L;
         _ctx->rc_max_rate = kbps * 1000L;
-        // Búfer de un frame y poco: la latencia manda sobre la calidad.
+        // Búfer de unos dos frames: la latencia manda sobre la calidad.
         _ctx->rc_buffer_size = (int)Math.Max(kbps * 1000L / Math.Max(1, fps) * 2, 20_000);
         _ctx->framerate = new AVRational { num = fps, den = 1 };
     }
