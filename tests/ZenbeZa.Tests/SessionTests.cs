@@ -116,6 +116,16 @@ public class SessionTests
 
     private static async Task<Viewer> ViewerAsync(string name = "Técnico") => new() { Device = await Device.StartAsync(name) };
 
+    /// <summary>An attended session, accepted and connected.</summary>
+    private static async Task<(HostAgent Host, TestUi Ui, Device HostDevice, Uri Server, Viewer Viewer)> SessionAsync()
+    {
+        var (host, ui, hostDevice, server) = await HostAsync();
+        var viewer = await ViewerAsync();
+        Assert.Null(await viewer.RequestAsync(hostDevice.Id, "attended"));
+        await viewer.ConnectAsync(server);
+        return (host, ui, hostDevice, server, viewer);
+    }
+
     [Fact]
     public async Task Attended_request_is_asked_connected_and_authorized_and_others_get_busy()
     {
@@ -194,10 +204,7 @@ public class SessionTests
     [Fact]
     public async Task Chat_and_a_file_each_way_through_the_relay()
     {
-        var (host, ui, hostDevice, server) = await HostAsync();
-        var viewer = await ViewerAsync();
-        Assert.Null(await viewer.RequestAsync(hostDevice.Id, "attended"));
-        await viewer.ConnectAsync(server);
+        var (host, ui, hostDevice, server, viewer) = await SessionAsync();
 
         viewer.Send(new { t = "chat", text = "hola" });
         await ui.Until("chat hola");
@@ -224,10 +231,7 @@ public class SessionTests
     [Fact]
     public async Task A_dropped_connection_is_held_and_resumed_by_a_new_offer()
     {
-        var (host, ui, hostDevice, server) = await HostAsync();
-        var viewer = await ViewerAsync();
-        Assert.Null(await viewer.RequestAsync(hostDevice.Id, "attended"));
-        await viewer.ConnectAsync(server);
+        var (host, ui, hostDevice, server, viewer) = await SessionAsync();
         viewer.Pc.close();
         await ui.Until("reconnecting True");
         Assert.True(host.InSession);
@@ -241,10 +245,7 @@ public class SessionTests
     [Fact]
     public async Task Session_end_from_either_side()
     {
-        var (host, ui, hostDevice, server) = await HostAsync();
-        var viewer = await ViewerAsync();
-        Assert.Null(await viewer.RequestAsync(hostDevice.Id, "attended"));
-        await viewer.ConnectAsync(server);
+        var (host, ui, hostDevice, server, viewer) = await SessionAsync();
         await viewer.Device.Client.SendAsync(new { t = "session.end", sid = viewer.Sid, reason = "user" });
         await ui.Until("ended El técnico terminó la sesión.");
         Assert.False(host.InSession);
