@@ -23,6 +23,22 @@ public static class Stand
         for (var end = Environment.TickCount64 + ms; !done(); await Task.Delay(20))
             if (Environment.TickCount64 > end) throw new TimeoutException("condición no cumplida");
     }
+
+    /// <summary>Waits for the first message of that kind in a list that others fill, and takes it out.</summary>
+    public static async Task<JsonObject> Take(List<JsonObject> inbox, string t)
+    {
+        JsonObject? found = null;
+        await Until(() =>
+        {
+            lock (inbox)
+            {
+                found = inbox.FirstOrDefault(m => (string?)m["t"] == t);
+                if (found != null) inbox.Remove(found);
+            }
+            return found != null;
+        });
+        return found!;
+    }
 }
 
 /// <summary>A registered device with its own signaling client; keeps every message it receives.</summary>
@@ -45,18 +61,8 @@ public sealed class Device : IAsyncDisposable
         return d;
     }
 
-    /// <summary>Takes the first received message of that kind (and matching, if given).</summary>
-    public async Task<JsonObject> Next(string t, Func<JsonObject, bool>? match = null)
-    {
-        JsonObject? found = null;
-        await Stand.Until(() =>
-        {
-            lock (_inbox) found = _inbox.FirstOrDefault(m => (string?)m["t"] == t && (match?.Invoke(m) ?? true));
-            if (found != null) lock (_inbox) _inbox.Remove(found);
-            return found != null;
-        });
-        return found!;
-    }
+    /// <summary>Takes the first received message of that kind.</summary>
+    public Task<JsonObject> Next(string t) => Stand.Take(_inbox, t);
 
     public bool Got(string t) { lock (_inbox) return _inbox.Any(m => (string?)m["t"] == t); }
 

@@ -84,12 +84,7 @@ public sealed class Viewer : IFileWire
         await Stand.Until(() => IsOpen);
     }
 
-    public async Task<JsonObject> Next(string t)
-    {
-        JsonObject? found = null;
-        await Stand.Until(() => { lock (_control) { found = _control.FirstOrDefault(m => (string?)m["t"] == t); if (found != null) _control.Remove(found); } return found != null; });
-        return found!;
-    }
+    public Task<JsonObject> Next(string t) => Stand.Take(_control, t);
 
     /// <summary>Answers the host's challenge with a proof for that password.</summary>
     public async Task<JsonObject> ProveAsync(string password)
