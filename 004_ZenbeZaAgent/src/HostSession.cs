@@ -34,6 +34,7 @@ public sealed class HostSession : IFileWire, IDisposable
     private int _videoPt = 96;
     private Thread? _capture;
     private RateController? _rate;
+    private long _lastReport;
     private int _closed;
 
     public FileTransfer Files { get; }
@@ -115,8 +116,10 @@ public sealed class HostSession : IFileWire, IDisposable
             return;
         }
         Log?.Invoke($"Estado de la conexión ({state})");
-        if (state is RTCPeerConnectionState.failed or RTCPeerConnectionState.closed && Interlocked.Exchange(ref _closed, 1) == 0)
-            Closed?.Invoke();
+        if (state is not (RTCPeerConnectionState.failed or RTCPeerConnectionState.closed)) return;
+        // The agent may hold the lost session for a resume without disposing it: the capture stops here.
+        _stopping = true;
+        if (Interlocked.Exchange(ref _closed, 1) == 0) Closed?.Invoke();
     }
 
     private void Attach(RTCDataChannel dc)
@@ -187,7 +190,8 @@ public sealed class HostSession : IFileWire, IDisposable
         _capture.Start();
     }
 
-    /// <summary>Primary display → encoder → RTP, paced by the rate controller, until Dispose.</summary>
+    /// <summary>Primary display → encoder → RTP, paced by the rate controller, until Dispose or the
+    /// connection's end.</summary>
     private void CaptureLoop()
     {
         DesktopDuplicator? screen = null;
@@ -198,10 +202,19 @@ public sealed class HostSession : IFileWire, IDisposable
             try { display = DesktopDuplicator.EnumerateDisplays().FirstOrDefault(d => d.Primary)?.Index ?? 0; } catch { }
             screen = new DesktopDuplicator(display);
             var (profileFps, maxKbps) = Limits(_profile);
+            _lastReport = Environment.TickCount64;
             var rate = _rate = new RateController(maxKbps);
             int kbps = rate.TargetKbps, fps = RateController.FpsFor(kbps, profileFps);
             var scale = 1.0;
-            encoder = new H264Encoder(screen.Width, screen.Height, scale, fps, kbps);
+            // libx264 takes the size and the frame rate only when opened: a change builds a new encoder.
+            int width = 0, height = 0;
+            H264Encoder Rebuild(DesktopDuplicator from)
+            {
+                encoder?.Dispose();
+                (width, height) = (from.Width, from.Height);
+                return new H264Encoder(width, height, scale, fps, kbps);
+            }
+            encoder = Rebuild(screen);
             var packetizer = new H264Packetizer((ushort)Random.Shared.Next(65536));
             var clock = Stopwatch.StartNew();
             long nextTick = 1000, lastKey = long.MinValue / 2;
@@ -218,6 +231,8 @@ public sealed class HostSession : IFileWire, IDisposable
                     var key = _keyframe || now - lastKey >= RateController.KeyframeIntervalMs(kbps);
                     if ((frame.ImageUpdated || key) && screen.HasFrame)
                     {
+                        // Reopen after a mode change, or the fall back to GDI, may change the size.
+                        if (screen.Width != width || screen.Height != height) encoder = Rebuild(screen);
                         if (key) { _keyframe = false; lastKey = now; encoder.RequestKeyframe(); }
                         byte[]? au = null;
                         var current = encoder;
@@ -230,17 +245,20 @@ public sealed class HostSession : IFileWire, IDisposable
                 {
                     nextTick = now + 1000;
                     bool changed;
-                    lock (rate) changed = rate.Tick();
+                    lock (rate)
+                    {
+                        if (Environment.TickCount64 - _lastReport >= 5000) rate.OnFeedbackLost();
+                        changed = rate.Tick() || rate.TargetKbps != kbps;
+                    }
                     if (changed)
                     {
                         kbps = rate.TargetKbps;
-                        fps = RateController.FpsFor(kbps, profileFps);
+                        var nextFps = RateController.FpsFor(kbps, profileFps);
                         var next = rate.RecommendedScale(scale, maxKbps);
-                        if (next != scale)
+                        if (next != scale || nextFps != fps)
                         {
-                            scale = next;
-                            encoder.Dispose();
-                            encoder = new H264Encoder(screen.Width, screen.Height, scale, fps, kbps);
+                            (scale, fps) = (next, nextFps);
+                            encoder = Rebuild(screen);
                         }
                         else encoder.SetRate(kbps, fps);
                     }
@@ -275,6 +293,7 @@ public sealed class HostSession : IFileWire, IDisposable
             foreach (var r in (rtcp.ReceiverReport?.ReceptionReports ?? []).Concat(rtcp.SenderReport?.ReceptionReports ?? []))
                 lock (rate)
                 {
+                    _lastReport = Environment.TickCount64;
                     rate.OnReceiverReport(r.FractionLost);
                     if (RateController.RttFromReport(r.LastSenderReportTimestamp, r.DelaySinceLastSenderReport, DateTime.UtcNow) is { } rtt)
                         rate.OnRtt(rtt);
