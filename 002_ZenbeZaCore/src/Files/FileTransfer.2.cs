@@ -558,7 +558,14 @@ public sealed class FileTransfer : IDisposable
       }
 
       Cts.Cancel();
-      _fs.Dispose();
+      // With the disk full, the flush on Dispose throws again; the part file still goes.
+      try
+      {
+        _fs.Dispose();
+      }
+      catch (IOException)
+      {
+      }
       _sha.Dispose();
       _aes.Dispose();
       TryDelete(Target + ".part");
