@@ -223,9 +223,10 @@ public sealed class HostSession : IFileWire, IDisposable
                 var now = clock.ElapsedMilliseconds;
                 if (screen.TryAcquire(1000 / fps, out var frame))
                 {
-                    // The viewer draws the cursor: position in the video's pixels, shape when new.
+                    // The viewer draws the cursor: position in the video's pixels, shape when new at the
+                    // screen's size, which the scale brings to the video's.
                     if (frame.PointerMoved)
-                        Send(new JsonObject { ["t"] = "pointer", ["x"] = (int)(frame.PointerX * scale), ["y"] = (int)(frame.PointerY * scale), ["visible"] = frame.PointerVisible });
+                        Send(new JsonObject { ["t"] = "pointer", ["x"] = (int)(frame.PointerX * scale), ["y"] = (int)(frame.PointerY * scale), ["visible"] = frame.PointerVisible, ["scale"] = scale });
                     if (frame.NewShape is { } s)
                         Send(new JsonObject { ["t"] = "pointer.shape", ["w"] = s.Width, ["h"] = s.Height, ["hx"] = s.HotX, ["hy"] = s.HotY, ["bgra"] = Convert.ToBase64String(s.Bgra) });
                     var key = _keyframe || now - lastKey >= RateController.KeyframeIntervalMs(kbps);

@@ -17,7 +17,7 @@ const tickets = new Map(); // fid → función que recibe el token del relevo
 
 const fmtId = id => { const d = (id || '').replace(/\D/g, ''); return d.length === 9 ? `${d.slice(0, 3)} ${d.slice(3, 6)} ${d.slice(6)}` : d; };
 const send = m => { if (bridge && bridge.readyState === WebSocket.OPEN) bridge.send(JSON.stringify(m)); };
-const control = m => sess?.dc?.readyState === 'open' && sess.dc.send(JSON.stringify(m));
+const control = m => { if (sess?.dc?.readyState !== 'open') return false; sess.dc.send(JSON.stringify(m)); return true; };
 const b64 = buf => btoa(String.fromCharCode(...new Uint8Array(buf)));
 const unb64 = s => Uint8Array.from(atob(s), c => c.charCodeAt(0));
 const hex = bytes => [...new Uint8Array(bytes)].map(x => x.toString(16).padStart(2, '0')).join('');
@@ -95,7 +95,9 @@ function onBridge(m) {
       $('ua-msg').textContent = m.error || (m.enabled ? 'Guardado.' : '');
       break;
     case 'session.ready': if (m.role === 'controller') openSession(m); break;
-    case 'session.resume': if (mine) { sess.ice = m.ice; setState('Reconectando…'); offer(); } break;
+    case 'session.resume':
+      if (mine) { sess.ice = m.ice; setState('Reconectando…'); sess.outgoing.forEach(o => o.stop('se cortó la conexión')); offer(); }
+      break;
     case 'rtc.answer': if (mine) sess.pc.setRemoteDescription({ type: 'answer', sdp: m.sdp }); break;
     case 'rtc.ice':
       if (mine && m.candidate) sess.pc.addIceCandidate({ candidate: m.candidate, sdpMid: m.sdpMid, sdpMLineIndex: m.sdpMLineIndex }).catch(() => {});
@@ -176,11 +178,12 @@ function ended(m) {
   }
   sess.pc?.close();
   sess.incoming.forEach(i => i.cancel());
+  sess.outgoing.forEach(o => o.stop('la sesión terminó'));
   sess = null;
   $('video').srcObject = null;
   $('session').hidden = true;
   $('home').hidden = false;
-  $('connect-msg').textContent = m.by === 'host' ? 'El otro equipo terminó la sesión.'
+  $('connect-msg').textContent = m.by === 'host' && m.reason === 'user' ? 'El otro equipo terminó la sesión.'
     : m.by === 'controller' ? 'Sesión terminada.' : 'Sesión terminada: ' + (REASONS[m.reason] || m.reason || '');
   send({ t: 'history.get' });
 }
@@ -208,6 +211,7 @@ function onControl(m) {
 // HMAC-SHA256 del nonce y de las huellas de ambos lados.
 async function prove() {
   const s = sess, ch = s.challenge;
+  if (!s.password) s.password = prompt('El equipo remoto pide su contraseña de acceso desatendido:');
   if (!s.password) { setState('El equipo remoto pide su contraseña de acceso desatendido'); return; }
   const base = await crypto.subtle.importKey('raw', enc.encode(s.password), 'PBKDF2', false, ['deriveBits']);
   const bits = await crypto.subtle.deriveBits({ name: 'PBKDF2', hash: 'SHA-256', salt: unb64(ch.salt), iterations: 100000 }, base, 256);
@@ -232,14 +236,15 @@ $('chat-form').onsubmit = e => {
   $('chat-text').value = '';
 };
 
-// El cursor lo dibuja el visor: posición en píxeles del vídeo, forma en BGRA.
+// El cursor lo dibuja el visor: posición en píxeles del vídeo, forma en BGRA a tamaño de pantalla,
+// que la escala del vídeo (m.scale) lleva a píxeles del vídeo.
 function pointer(m) {
   const c = $('cursor'), v = $('video');
   const k = v.videoWidth ? v.clientWidth / v.videoWidth : 1;
   c.hidden = !m.visible || !c.width;
-  c.style.left = `${(m.x - (+c.dataset.hx || 0)) * k}px`;
-  c.style.top = `${(m.y - (+c.dataset.hy || 0)) * k}px`;
-  c.style.width = `${c.width * k}px`;
+  c.style.left = `${(m.x - (+c.dataset.hx || 0) * m.scale) * k}px`;
+  c.style.top = `${(m.y - (+c.dataset.hy || 0) * m.scale) * k}px`;
+  c.style.width = `${c.width * m.scale * k}px`;
 }
 
 function shape(m) {
@@ -291,13 +296,15 @@ async function sendFile(s, file) {
   const raw = crypto.getRandomValues(new Uint8Array(32));
   const row = fileRow(`↑ ${file.name} (${size(file.size)})`);
   const t = { answer: waiter(), verdict: waiter() };
+  // file.bad, file.cancel o el fin de la conexión paran el envío en cualquier punto.
+  t.stop = why => { t.stopped ??= why; t.answer.resolve(why); t.verdict.resolve(why); };
   s.outgoing.set(fid, t);
   let ws;
   try {
-    control({ t: 'file.offer', fid, name: file.name, size: file.size, key: b64(raw) });
+    if (!control({ t: 'file.offer', fid, name: file.name, size: file.size, key: b64(raw) })) throw new Error('el canal de control no está abierto');
     row('esperando respuesta…');
     const answer = await t.answer.promise;
-    if (answer !== 'accept') return row(answer === 'cancel' ? 'cancelado' : 'rechazado (' + answer + ')');
+    if (answer !== 'accept') return row(t.stopped ? 'falló: ' + t.stopped : 'rechazado (' + answer + ')');
     const key = await crypto.subtle.importKey('raw', raw, 'AES-GCM', false, ['encrypt']);
     ws = await openRelay(s, fid, true);
     for (let offset = 0; offset < file.size; offset += CHUNK) {
@@ -307,7 +314,9 @@ async function sendFile(s, file) {
       const frame = new Uint8Array(8 + sealed.length);
       new DataView(frame.buffer).setBigUint64(0, BigInt(offset));
       frame.set(sealed, 8);
-      while (ws.bufferedAmount > 4 * CHUNK) await sleep(10);
+      while (ws.bufferedAmount > 4 * CHUNK && ws.readyState === WebSocket.OPEN && !t.stopped) await sleep(10);
+      if (t.stopped) throw new Error(t.stopped);
+      if (ws.readyState !== WebSocket.OPEN) throw new Error('el relevo se cerró');
       ws.send(frame);
       row(`${Math.round((offset + plain.byteLength) * 100 / file.size)} %`);
     }
@@ -315,7 +324,7 @@ async function sendFile(s, file) {
     const verdict = await t.verdict.promise;
     row(verdict === 'ok' ? 'enviado' : 'falló: ' + verdict);
   } catch (err) {
-    control({ t: 'file.cancel', fid });
+    if (!t.stopped) control({ t: 'file.cancel', fid });
     row('falló: ' + err.message);
   } finally {
     s.outgoing.delete(fid);
@@ -330,10 +339,10 @@ function onFile(m) {
     case 'file.accept': out?.answer.resolve('accept'); break;
     case 'file.reject': out?.answer.resolve(m.reason || 'user'); break;
     case 'file.ok': out?.verdict.resolve('ok'); break;
-    case 'file.bad': out?.verdict.resolve(m.reason === 'tamper' ? 'datos alterados en el camino' : 'el otro equipo no pudo verificarlo'); break;
+    case 'file.bad': out?.stop(m.reason === 'tamper' ? 'datos alterados en el camino' : 'el otro equipo no pudo verificarlo'); break;
     case 'file.done': s.incoming.get(m.fid)?.sha.resolve(m.sha256); break;
     case 'file.cancel':
-      out?.answer.resolve('cancel'); out?.verdict.resolve('cancel');
+      out?.stop('cancelado');
       s.incoming.get(m.fid)?.cancel();
       break;
   }
