@@ -121,6 +121,7 @@ public sealed class HostAgent
                         // Accepted without asking. The password check then happens inside the
                         // session, since the unattended config is passed to AcceptOfferAsync.
                         _sessionUnattended = true;
+                        _sid = sid;
                         await _signaling.SendAsync(new { t = "connect.accept", sid });
                         _ui.UnattendedEntering(req);
                     }
@@ -148,6 +149,7 @@ public sealed class HostAgent
                 {
                     _incomingSid = null;
                     var ok = (bool)m["ok"]!;
+                    if (ok) _sid = sid;
                     await _signaling.SendAsync(ok ? new { t = "connect.accept", sid } : (object)new { t = "connect.reject", sid, reason = "user" });
                 }
                 break;

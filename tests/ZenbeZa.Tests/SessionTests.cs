@@ -99,13 +99,13 @@ public sealed class Viewer : IFileWire
 
 public class SessionTests
 {
-    private static async Task<(HostAgent Host, TestUi Ui, Device HostDevice, Uri Server)> HostAsync(UnattendedConfig? cfg = null)
+    private static async Task<(HostAgent Host, TestUi Ui, Device HostDevice, Uri Server)> HostAsync(UnattendedConfig? cfg = null, bool run = true)
     {
         var server = await Stand.Server;
         var device = await Device.StartAsync("Recepción");
         var ui = new TestUi();
         var host = new HostAgent(device.Client, server, cfg ?? new UnattendedConfig(), ui);
-        _ = Task.Run(host.RunAsync);
+        if (run) _ = Task.Run(host.RunAsync);
         return (host, ui, device, server);
     }
 
@@ -167,6 +167,25 @@ public class SessionTests
         Assert.True((bool)(await viewer.Device.Next("session.auth"))["ok"]!);
         await ui.Until("authorized");
         Assert.True(ui.Saw("entering"));
+    }
+
+    [Fact]
+    public async Task A_request_after_an_unattended_accept_is_busy_and_the_password_still_asked()
+    {
+        var (host, ui, hostDevice, server) = await HostAsync(UnattendedConfig.Create("clave12345"), run: false);
+        var viewer = await ViewerAsync();
+        var other = await ViewerAsync("Otro");
+        // Both requests wait in the agent's queue, so the second comes before the first's session.ready.
+        var first = viewer.RequestAsync(hostDevice.Id, "unattended");
+        await hostDevice.Next("connect.incoming");
+        await other.Device.Client.SendAsync(new { t = "connect.request", to = hostDevice.Id, mode = "attended" });
+        await hostDevice.Next("connect.incoming");
+        _ = Task.Run(host.RunAsync);
+        Assert.Null(await first);
+        Assert.Equal("busy", (string?)(await other.Device.Next("session.ended"))["reason"]);
+        await viewer.ConnectAsync(server);
+        Assert.True((bool)(await viewer.ProveAsync("clave12345"))["ok"]!);
+        await ui.Until("authorized");
     }
 
     [Fact]
