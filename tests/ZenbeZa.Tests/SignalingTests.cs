@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
 using ZenbeZa.Core;
 using ZenbeZa.Core.Files;
 using ZenbeZa.Core.Identity;
@@ -58,6 +60,29 @@ public class SignalingTests
         lic.Client.Activate("PPR-9999-ZZZZ");
         await Stand.Until(() => { lock (states) return states.Contains(SignalingState.Connecting) && lic.Client.State == SignalingState.Rejected; });
         Assert.Equal("license_invalid", lic.Client.RejectReason);
+    }
+
+    [Fact]
+    public async Task A_revoked_device_lets_go_of_a_connection_the_server_keeps_open()
+    {
+        var released = new TaskCompletionSource();
+        await using var app = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        app.UseWebSockets();
+        app.Map("/ws", async ctx =>
+        {
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            await ws.SendAsync("""{"t":"device.revoked"}"""u8.ToArray(), WebSocketMessageType.Text, true, default);
+            try { while ((await ws.ReceiveAsync(new byte[1024], default)).MessageType != WebSocketMessageType.Close) { } } catch { }
+            released.TrySetResult();
+        });
+        await app.StartAsync();
+        using var identity = DeviceIdentity.LoadOrCreate(Path.Combine(CoreTests.TempDir(), "equipo.identity"));
+        await using var client = new SignalingClient(new Uri(app.Urls.First()), identity, new DeviceInfo("Baja", "test", "1.1.0"));
+        client.Start();
+        await Stand.Until(() => client.State == SignalingState.Rejected);
+        // Its receive loop ends, so a later Activate runs the only loop.
+        await released.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("revoked", client.RejectReason);
     }
 
     /// <summary>Two devices in one session, each with a FileTransfer on its own RelayTransport.</summary>
@@ -121,6 +146,33 @@ public class SignalingTests
         var bad = await sender.SendAsync(src);
         Assert.Equal(TransferState.Failed, bad.State);
         await Stand.Until(() => { lock (received) return received.Any(p => p.State == TransferState.Failed); });
+        Assert.Empty(Directory.GetFiles(downloads));
+        await done();
+    }
+
+    [Fact]
+    public async Task A_send_cancelled_while_its_offer_waits_withdraws_the_offer()
+    {
+        var (sender, receiver, _, downloads, done) = await PairAsync();
+        var src = Path.Combine(CoreTests.TempDir(), "espera.txt");
+        await File.WriteAllTextAsync(src, "hola");
+        var offers = new List<IncomingFile>();
+        receiver.Offered += f => { lock (offers) offers.Add(f); };
+        var withdrawn = 0;
+        receiver.Progress += p => { if (p.State == TransferState.Cancelled) Interlocked.Increment(ref withdrawn); };
+
+        // Cancelled by its fid, then by the caller's token.
+        var send = sender.SendAsync(src);
+        await Stand.Until(() => { lock (offers) return offers.Count == 1; });
+        sender.Cancel(offers[0].Fid);
+        Assert.Equal((TransferState.Cancelled, 1), ((await send).State, withdrawn));
+        using var cts = new CancellationTokenSource();
+        send = sender.SendAsync(src, cts.Token);
+        await Stand.Until(() => { lock (offers) return offers.Count == 2; });
+        cts.Cancel();
+        Assert.Equal((TransferState.Cancelled, 2), ((await send).State, withdrawn));
+        // An accept after the withdrawal opens nothing.
+        offers.ForEach(f => f.Accept());
         Assert.Empty(Directory.GetFiles(downloads));
         await done();
     }

@@ -65,7 +65,7 @@ public sealed class FileTransfer : IDisposable
         ["t"] = "file.offer", ["fid"] = o.Fid, ["name"] = o.Name,
         ["size"] = o.Size, ["key"] = Convert.ToBase64String(key),
       });
-      var answer = await o.Answer.Task.WaitAsync(ct);
+      var answer = await o.Answer.Task.WaitAsync(linked.Token);
       if (answer != "accept")
       {
         return Report(o, 0, answer == "cancel" ? TransferState.Cancelled : TransferState.Failed, answer);
@@ -114,13 +114,13 @@ public sealed class FileTransfer : IDisposable
       Send(new JsonObject { ["t"] = "file.done", ["fid"] = o.Fid, ["sha256"] = sha256 });
       // The receiver gets two minutes after the last chunk to hash and answer; a TimeoutException
       // then surfaces as "no response".
-      var verdict = await o.Verdict.Task.WaitAsync(TimeSpan.FromMinutes(2), ct);
+      var verdict = await o.Verdict.Task.WaitAsync(TimeSpan.FromMinutes(2), linked.Token);
       return verdict == "ok"
         ? Report(o, offset, TransferState.Done)
         : verdict == "cancel" ? Report(o, offset, TransferState.Cancelled)
         : Report(o, offset, TransferState.Failed, $"El receptor no pudo verificar el archivo ({verdict})");
     }
-    catch (OperationCanceledException) when (o.Cancelled.IsCancellationRequested)
+    catch (OperationCanceledException) when (linked.IsCancellationRequested)
     {
       // A file.bad from the receiver sets FailReason before cancelling, so that case is reported
       // as a failure and no file.cancel is echoed back.
@@ -341,8 +341,8 @@ public sealed class FileTransfer : IDisposable
         {
           bad.FailReason = m.TryGetProperty("reason", out var br) && br.GetString() == "tamper"
             ? "El receptor detectó datos alterados en el camino" : "El receptor no pudo verificar el archivo";
-          // Verdict is completed before cancelling so SendAsync, if still waiting, resumes and
-          // then reads FailReason in the cancellation handler.
+          // Whether the verdict or the cancellation wakes SendAsync, it reports a failure; the
+          // cancellation handler reads FailReason.
           bad.Verdict.TrySetResult("sha256");
           bad.Cancelled.Cancel();
         }
@@ -536,6 +536,7 @@ public sealed class FileTransfer : IDisposable
       // The hash comparison ignores case, so either hex case from the sender is accepted.
       var ok = Received == Size && string.Equals(sha, expectedSha, StringComparison.OrdinalIgnoreCase);
       _fs.Dispose();
+      _sha.Dispose();
       _aes.Dispose();
       if (!ok)
       {

@@ -111,7 +111,8 @@ public sealed class SignalingClient : IAsyncDisposable
     {
         var buffer = new byte[16 * 1024];
         using var ms = new MemoryStream();
-        while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
+        // A rejection ends the loop even when the server keeps the socket open.
+        while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested && State != SignalingState.Rejected)
         {
             ms.SetLength(0);
             WebSocketReceiveResult r;
