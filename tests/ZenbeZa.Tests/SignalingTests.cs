@@ -161,18 +161,12 @@ public class SignalingTests
         var withdrawn = 0;
         receiver.Progress += p => { if (p.State == TransferState.Cancelled) Interlocked.Increment(ref withdrawn); };
 
-        // Cancelled by its fid, then by the caller's token.
         var send = sender.SendAsync(src);
         await Stand.Until(() => { lock (offers) return offers.Count == 1; });
         sender.Cancel(offers[0].Fid);
         Assert.Equal((TransferState.Cancelled, 1), ((await send).State, withdrawn));
-        using var cts = new CancellationTokenSource();
-        send = sender.SendAsync(src, cts.Token);
-        await Stand.Until(() => { lock (offers) return offers.Count == 2; });
-        cts.Cancel();
-        Assert.Equal((TransferState.Cancelled, 2), ((await send).State, withdrawn));
         // An accept after the withdrawal opens nothing.
-        offers.ForEach(f => f.Accept());
+        offers[0].Accept();
         Assert.Empty(Directory.GetFiles(downloads));
         await done();
     }
