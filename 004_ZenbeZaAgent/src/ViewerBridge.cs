@@ -10,7 +10,7 @@ using ZenbeZa.Core.Signaling;
 namespace ZenbeZa.Agent;
 
 /// <summary>Visor embebido: puente entre el navegador local y la señalización.
-/// El navegador nunca toca WebRTC (DECISIONS.md D13): aquí solo se reenvía la señalización; el reto de
+/// El navegador nunca toca WebRTC: aquí solo se reenvía la señalización; el reto de
 /// autenticación no llega al navegador, la clave privada no sale de este proceso.</summary>
 public sealed class ViewerBridge
 {
@@ -84,7 +84,7 @@ public sealed class ViewerBridge
 
     private async Task HandleBridge(HttpContext ctx)
     {
-        // Navegador LOCAL al agente (D13): solo el propio panel del visor.
+        // Navegador LOCAL al agente: solo el propio panel del visor.
         if (!ctx.WebSockets.IsWebSocketRequest || ctx.Request.Headers.Origin.ToString() != Origin)
         {
             ctx.Response.StatusCode = 403;
