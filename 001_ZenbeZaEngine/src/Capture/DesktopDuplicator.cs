@@ -210,7 +210,7 @@ public sealed partial class DesktopDuplicator : IDisposable
             catch { OpenGdi(idx); _gdiRetryAt = now + 60_000; }
         }
         if (!BitBlt(_gdiMem, 0, 0, Display.Width, Display.Height,
-                _gdiScreen, Display.Left, Display.Top, unchecked((int)0x00CC0020))) // SRCCOPY
+                _gdiScreen, Display.Left, Display.Top, 0x00CC0020)) // SRCCOPY
             return true; // sin datos este ciclo, reintenta
         var frame = new Span<byte>((void*)_gdiBits, _gdiPrev.Length);
         // changed se deduce del diff con el frame anterior.

@@ -244,7 +244,7 @@ public sealed class FileTransfer : IDisposable
     {
       return;
     }
-    catch (System.Security.Cryptography.AuthenticationTagMismatchException)
+    catch (AuthenticationTagMismatchException)
     {
       error = "Datos alterados en el camino (falló el cifrado autenticado)";
     }
@@ -487,7 +487,7 @@ public sealed class FileTransfer : IDisposable
       Name = name;
       Size = size;
       Target = target;
-      _aes = new AesGcm(key, 16);
+      _aes = new AesGcm(key, TagSize);
       _aad = Convert.FromHexString(fid);
       // CreateNew fails if the .part file already exists rather than overwriting it.
       _fs = new FileStream(target + ".part", FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20);

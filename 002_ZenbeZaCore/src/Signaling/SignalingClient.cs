@@ -26,7 +26,7 @@ public sealed class SignalingClient : IAsyncDisposable
         try { _ws?.Abort(); } catch { }
     }
     private readonly SemaphoreSlim _sendLock = new(1, 1);
-    private readonly System.Threading.CancellationTokenSource _cts = new();
+    private readonly CancellationTokenSource _cts = new();
     private ClientWebSocket? _ws;
     private Task? _runner;
 
@@ -182,7 +182,7 @@ public sealed class SignalingClient : IAsyncDisposable
         // El resto de mensajes (objetos anónimos/records) se serializa por reflexión.
         var bytes = message switch
         {
-            System.Text.Json.Nodes.JsonNode node => Encoding.UTF8.GetBytes(node.ToJsonString()),
+            JsonNode node => Encoding.UTF8.GetBytes(node.ToJsonString()),
             _ => JsonSerializer.SerializeToUtf8Bytes(message),
         };
         // Serialization happens outside the lock. The lock is held only for the send, since

@@ -291,7 +291,7 @@ public sealed class RateController
         var now = (uint)(ntp >> 16);
         // Unsigned subtraction wraps, so a stale LSR yields a huge value that the range check
         // discards.
-        var rtt = ((uint)(now - lsr - dlsr) * 1000.0) / 65536.0;
+        var rtt = (now - lsr - dlsr) * 1000.0 / 65536.0;
         return rtt >= 0 && rtt < 10_000 ? (int)rtt : null;
     }
 }
