@@ -301,7 +301,7 @@ public sealed class HostAgent
         if (_session is not { } s) return;
         s.AddRemoteCandidate(
             (string?)c["candidate"] ?? "", (string?)c["sdpMid"],
-            (c["sdpMLineIndex"] is JsonValue v && v.TryGetValue<int>(out var q)) ? (ushort)q : null);
+            (c["sdpMLineIndex"] is JsonValue v && v.TryGetValue<int>(out var index)) ? (ushort)index : null);
     }
 
     private async Task EndAsync(string reason)
